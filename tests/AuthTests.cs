@@ -8,9 +8,7 @@ public class AuthTests
     public async Task Enrolment_StoresTokenOwnerOnly_RestartReusesIt_AndWhoamiEchoesHousehold()
     {
         using var rig = new Rig();
-        await rig.StartBridge();
-        await rig.StartRelay();
-        await rig.HealthSays(h => (bool)h["auth"]!["enrolled"]!);
+        await rig.Up();
         var token = File.ReadAllText(rig.TokenFile).Trim();
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(rig.TokenFile));
 
@@ -27,10 +25,9 @@ public class AuthTests
     {
         using var rig = new Rig();
         File.WriteAllText(rig.TokenFile, "stale-token\n");
-        await rig.StartBridge();
-        await rig.StartRelay();
+        await rig.Up();
 
-        await rig.HealthSays(h => (bool)h["auth"]!["reenrolled"]! && (bool)h["feed"]!["bridge_up"]!);
+        Assert.True((bool)(await rig.Health())["auth"]!["reenrolled"]!);
         Assert.Equal(1, Enrolments(rig));
         Assert.NotEqual("stale-token", File.ReadAllText(rig.TokenFile).Trim());
         Assert.Equal(200, (int)(await rig.Http.GetAsync("/v1/feed?user=alice")).StatusCode);
@@ -77,9 +74,8 @@ public class AuthTests
     public async Task OutOfScopeUser_IsRefusedCountedLoggedOnce_AndGetsNoLastGood()
     {
         using var rig = new Rig();
-        await rig.StartBridge();
-        var relay = await rig.StartRelay();
-        await rig.HealthSays(h => (bool)h["feed"]!["bridge_up"]!);
+        await rig.Up();
+        var relay = rig.Relay!;
 
         Assert.Equal(403, (int)(await rig.Http.GetAsync("/v1/feed?user=outsider")).StatusCode);
         Assert.Equal(403, (int)(await rig.Http.GetAsync("/v1/feed?user=outsider")).StatusCode);

@@ -8,8 +8,7 @@ public class ContinueTests
     public async Task Packet_ResolvesTheCanonicalIdentity_AndSaysWhyWhenThereIsNoList()
     {
         using var rig = new Rig();
-        await rig.StartBridge();
-        await rig.StartRelay();
+        await rig.Up();
 
         var alice = JsonNode.Parse(await rig.Http.GetStringAsync("/v1/continue?user=aLiCe"))!;
         Assert.Equal("packet", (string?)alice["source"]);

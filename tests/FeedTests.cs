@@ -9,9 +9,7 @@ public class FeedTests
     public async Task Feed_RewritesPosters_CachesToDisk_AndARestartWithoutBridgeServesTheDiskCopy()
     {
         using var rig = new Rig();
-        await rig.StartBridge();
-        await rig.StartRelay();
-        await rig.HealthSays(h => (bool)h["feed"]!["bridge_up"]!);
+        await rig.Up();
 
         var feed = await rig.Http.GetStringAsync("/v1/feed");
         Assert.Equal($"http://127.0.0.1:{rig.RelayPort}/v1/art/news", (string?)JsonNode.Parse(feed)!["items"]![0]!["poster_uri"]);
@@ -37,8 +35,8 @@ public class FeedTests
     public async Task UserFeed_IsTheIdentitysOwn_CachedForItsTtl_AndWarmedByEachPoll()
     {
         using var rig = new Rig();
-        await rig.StartBridge();
-        var relay = await rig.StartRelay("--Relay:UserFeedTtlSeconds=5");
+        await rig.Up("--Relay:UserFeedTtlSeconds=5");
+        var relay = rig.Relay!;
 
         var first = JsonNode.Parse(await rig.Http.GetStringAsync("/v1/feed?user=Alice"))!;
         Assert.Equal("Deep Field", (string?)first["items"]![0]!["title"]);
@@ -52,9 +50,7 @@ public class FeedTests
     public async Task Home_BuildsMoodAndFeedRows_WithEtagAndTimings_AndRefusesOutOfScope()
     {
         using var rig = new Rig();
-        await rig.StartBridge();
-        await rig.StartRelay();
-        await rig.HealthSays(h => (bool)h["feed"]!["bridge_up"]!);
+        await rig.Up();
 
         var calm = await rig.Http.GetAsync("/v1/home?user=alice&mood=calm");
         var body = JsonNode.Parse(await calm.Content.ReadAsStringAsync())!;
@@ -80,8 +76,7 @@ public class FeedTests
     public async Task Home_WithTheBridgeGone_ServesTheStoredRowWithItsTimings_Else503()
     {
         using var rig = new Rig();
-        await rig.StartBridge();
-        await rig.StartRelay("--Relay:MoodFeedTtlSeconds=15", "--Relay:UserFeedTtlSeconds=5");
+        await rig.Up("--Relay:MoodFeedTtlSeconds=15", "--Relay:UserFeedTtlSeconds=5");
         var live = await rig.Http.GetAsync("/v1/home?user=alice&mood=calm");
         var body = await live.Content.ReadAsStringAsync();
 
@@ -97,8 +92,7 @@ public class FeedTests
     public async Task Tailor_IsStoredAsLastGood_AndServedFromItWhenTheBridgeIsGone()
     {
         using var rig = new Rig();
-        await rig.StartBridge();
-        await rig.StartRelay();
+        await rig.Up();
 
         var live = await rig.Http.GetAsync("/v1/tailor?user=alice&kind=both");
         var tiles = await live.Content.ReadAsStringAsync();
@@ -117,8 +111,7 @@ public class FeedTests
     public async Task Art_IsFetchedOnceIntoTheArtCache_AndABridgeMissIs404()
     {
         using var rig = new Rig();
-        await rig.StartBridge();
-        await rig.StartRelay();
+        await rig.Up();
 
         var bytes = await rig.Http.GetByteArrayAsync("/v1/art/news");
         Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(rig.Dir, "cache", "art", "news.jpg")));
@@ -132,8 +125,10 @@ public class FeedTests
     public async Task Prewarm_WarmsEachReadyTileAndItsPosters_AndLogsTheRun()
     {
         using var rig = new Rig();
-        await rig.StartBridge();
-        var relay = await rig.StartRelay("--Relay:ScopeUsers=alice");
+        await rig.Up("--Relay:ScopeUsers=alice");
+        var relay = rig.Relay!;
+        // A live home request, refused here, must not leave the prewarm yielding to it.
+        Assert.Equal(HttpStatusCode.Forbidden, (await rig.Http.GetAsync("/v1/home?user=outsider&mood=calm")).StatusCode);
 
         await relay.Logged("[prewarm] ");
         var line = relay.Output.Split('\n').Single(l => l.StartsWith("[prewarm] "));

@@ -31,7 +31,8 @@ public sealed class Proc : IDisposable
 
     public int Count(string text) => Output.Split(text).Length - 1;
 
-    public Task Logged(string text, int times = 1) => Rig.Until(() => Task.FromResult(Count(text) >= times), $"'{text}' x{times} in:\n{Output}");
+    public Task Logged(string text, int times = 1) =>
+        Rig.Until(() => Task.FromResult(Count(text) >= times), () => $"'{text}' x{times} in:\n{Output}");
 
     public void Dispose()
     {
@@ -106,15 +107,26 @@ public sealed class Rig : IDisposable
 
     public async Task<JsonNode> Health() => JsonNode.Parse(await Http.GetStringAsync("/health"))!;
 
-    public async Task HealthSays(Func<JsonNode, bool> check) =>
-        await Until(async () => check(await Health()), "health: " + await Http.GetStringAsync("/health"));
+    public async Task HealthSays(Func<JsonNode, bool> check)
+    {
+        JsonNode? last = null;
+        await Until(async () => check(last = await Health()), () => "health: " + last);
+    }
 
-    public static async Task Until(Func<Task<bool>> done, string what, int seconds = 30)
+    /// <summary>The bridge stand-in and the relay up, and the relay's first poll in.</summary>
+    public async Task Up(params string[] settings)
+    {
+        await StartBridge();
+        await StartRelay(settings);
+        await HealthSays(h => (bool)h["feed"]!["bridge_up"]!);
+    }
+
+    public static async Task Until(Func<Task<bool>> done, Func<string> what)
     {
         var sw = Stopwatch.StartNew();
         while (!await done())
         {
-            if (sw.Elapsed.TotalSeconds > seconds) throw new TimeoutException("waited for " + what);
+            if (sw.Elapsed.TotalSeconds > 30) throw new TimeoutException("waited for " + what());
             await Task.Delay(200);
         }
     }

@@ -6,12 +6,12 @@ public class StartTests
     public async Task Start_EnrolsPollsAndAnswersHealth()
     {
         using var rig = new Rig();
-        await rig.StartBridge();
-        await rig.StartRelay();
+        await rig.Up();
 
-        await rig.HealthSays(h => (bool)h["feed"]!["bridge_up"]! && (bool)h["auth"]!["enrolled"]!
-                                  && (string?)h["auth"]!["household_id"] == "hh-harbour"
-                                  && (bool)h["ssdp"]!["listening"]!);
+        var health = await rig.Health();
+        Assert.True((bool)health["auth"]!["enrolled"]!);
+        Assert.Equal("hh-harbour", (string?)health["auth"]!["household_id"]);
+        Assert.True((bool)health["ssdp"]!["listening"]!);
     }
 
     [Fact]
