@@ -7,7 +7,6 @@ using EsplexRokuRelay;
 var builder = WebApplication.CreateBuilder(args);
 var cfg = builder.Configuration;
 
-builder.Services.AddHttpClient();
 builder.Services.AddTransient<RelayAuthHandler>();
 // Every bridge call but enrolment goes through "upstream", so it carries the bearer.
 builder.Services.AddHttpClient("upstream").AddHttpMessageHandler<RelayAuthHandler>();
