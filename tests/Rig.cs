@@ -131,11 +131,11 @@ public sealed class Rig : IDisposable
         }
     }
 
-    public static async Task<string?> Ssdp(int port, string st, string host = "127.0.0.1")
+    public static async Task<string?> Ssdp(int port, string st)
     {
         using var udp = new UdpClient(0);
         var query = Encoding.ASCII.GetBytes($"M-SEARCH * HTTP/1.1\r\nHOST: 239.255.255.250:1900\r\nMAN: \"ssdp:discover\"\r\nST: {st}\r\nMX: 1\r\n\r\n");
-        await udp.SendAsync(query, host, port);
+        await udp.SendAsync(query, "127.0.0.1", port);
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(1.5));
         try { return Encoding.ASCII.GetString((await udp.ReceiveAsync(cts.Token)).Buffer); }
         catch (OperationCanceledException) { return null; }
