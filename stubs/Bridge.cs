@@ -18,7 +18,8 @@ public static class Bridge
         app.Use(async (ctx, next) =>
         {
             var auth = ctx.Request.Headers.Authorization.ToString();
-            if (ctx.Request.Path != "/v1/auth/enroll")
+            // With auth off, enrolment is staged (404) and every other route takes any caller.
+            if (ctx.Request.Path != "/v1/auth/enroll" && data()["auth_enabled"]?.GetValue<bool>() != false)
             {
                 if (!auth.StartsWith("Bearer ") || !_tokens.TryGetValue(auth[7..], out var grant))
                 {
@@ -47,7 +48,8 @@ public static class Bridge
             return Results.Json(new { token, household_id = household }, statusCode: 201);
         });
 
-        app.MapGet("/v1/auth/whoami", (HttpContext ctx) => Results.Json(new { household_id = Caller(ctx).HouseholdId }));
+        app.MapGet("/v1/auth/whoami", (HttpContext ctx) =>
+            Results.Json(new { household_id = Caller(ctx)?.HouseholdId ?? (string?)data()["household_id"] }));
 
         app.MapGet("/v1/feed", (HttpContext ctx, string? user, string? mood) =>
         {
@@ -94,11 +96,11 @@ public static class Bridge
         });
     }
 
-    private static Grant Caller(HttpContext ctx) => (Grant)ctx.Items[nameof(Grant)]!;
+    private static Grant? Caller(HttpContext ctx) => ctx.Items[nameof(Grant)] as Grant;
 
     private static bool OutOfScope(HttpContext ctx, string? user)
     {
-        var users = Caller(ctx).Users;
+        var users = Caller(ctx)?.Users ?? [];
         return user is not null && users.Length > 0 && !users.Contains(user, StringComparer.OrdinalIgnoreCase);
     }
 

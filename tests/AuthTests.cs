@@ -59,6 +59,9 @@ public class AuthTests
         var relay = await rig.StartRelay();
         await relay.Logged("auth: enroll not enabled at bridge (404");
         Assert.False((bool)(await rig.Health())["auth"]!["enrolled"]!);
+        var feed = await rig.Http.GetAsync("/v1/feed?user=alice");
+        Assert.Equal(200, (int)feed.StatusCode);
+        Assert.Contains("\"a1\"", await feed.Content.ReadAsStringAsync());
 
         rig.EditData(d => d["auth_enabled"] = true);
         relay = await rig.StartRelay("--Relay:HouseholdId=hh-elsewhere");
