@@ -19,7 +19,7 @@ public static class Bridge
         {
             var auth = ctx.Request.Headers.Authorization.ToString();
             // With auth off, enrolment is staged (404) and every other route takes any caller.
-            if (ctx.Request.Path != "/v1/auth/enroll" && data()["auth_enabled"]?.GetValue<bool>() != false)
+            if (ctx.Request.Path != "/v1/auth/enroll" && !AuthOff(data()))
             {
                 if (!auth.StartsWith("Bearer ") || !_tokens.TryGetValue(auth[7..], out var grant))
                 {
@@ -34,7 +34,7 @@ public static class Bridge
         app.MapPost("/v1/auth/enroll", async (HttpContext ctx) =>
         {
             var d = data();
-            if (d["auth_enabled"]?.GetValue<bool>() == false) return Results.NotFound();
+            if (AuthOff(d)) return Results.NotFound();
             if (ctx.Request.Headers["X-Bootstrap-Secret"] != (string?)d["bootstrap_secret"]) return Results.Unauthorized();
             var body = await JsonNode.ParseAsync(ctx.Request.Body);
             var household = (string)d["household_id"]!;
@@ -95,6 +95,8 @@ public static class Bridge
             return Results.Content(packet.ToJsonString(), "application/json");
         });
     }
+
+    private static bool AuthOff(JsonNode d) => d["auth_enabled"]?.GetValue<bool>() == false;
 
     private static Grant? Caller(HttpContext ctx) => ctx.Items[nameof(Grant)] as Grant;
 
