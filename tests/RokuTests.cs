@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 
 namespace RelayTests;
 
@@ -28,7 +30,7 @@ public class RokuTests
     }
 
     [Fact]
-    public async Task Action_WithNoRokuAnswering_Is503WithNoCandidates()
+    public async Task Action_WithNoRokuAnswering_Is503WithNoCandidates_ButALateAnswerToTheFirstProbeCounts()
     {
         using var rig = new Rig();
         await rig.StartRelay();
@@ -36,5 +38,20 @@ public class RokuTests
         var reply = await rig.Http.PostAsync("/roku/launch/12?playerId=any", null);
         Assert.Equal(HttpStatusCode.ServiceUnavailable, reply.StatusCode);
         Assert.Equal(0, (int)(await rig.Health())["roku"]!["candidates"]!);
+
+        // A Roku that answers only the first probe, 1.9 s later (within its MX of 2), after the second probe has gone out.
+        using var udp = new UdpClient(AddressFamily.InterNetwork);
+        udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        udp.Client.Bind(new IPEndPoint(IPAddress.Any, 1900));
+        udp.JoinMulticastGroup(IPAddress.Parse("239.255.255.250"));
+        var late = Task.Run(async () =>
+        {
+            var query = await udp.ReceiveAsync();
+            await Task.Delay(1900);
+            await udp.SendAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nST: roku:ecp\r\nLOCATION: http://127.0.0.1:1/\r\n\r\n"), query.RemoteEndPoint);
+        });
+        await rig.Http.PostAsync("/roku/launch/12?playerId=any", null);
+        await late;
+        Assert.Equal("http://127.0.0.1:1", (string?)(await rig.Health())["roku"]!["ecp_base"]);
     }
 }

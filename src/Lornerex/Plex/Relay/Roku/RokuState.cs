@@ -13,16 +13,18 @@ public static class RokuState
 {
     public static readonly RokuDiscovery Discovery = new();
     private static HashSet<string> _allowed = new(StringComparer.OrdinalIgnoreCase);
+    // SetAllowlist replaces the set, so every reader and writer locks this one object instead.
+    private static readonly object _gate = new();
     public static volatile string LastKeptPlayer = "";
     public static volatile string LastRefusedPlayer = "";
 
     /// <summary>Count of admitted service ids (NEVER the ids themselves).</summary>
-    public static int AllowlistCount { get { lock (_allowed) return _allowed.Count; } }
-    public static bool AllowlistConfigured { get { lock (_allowed) return _allowed.Count > 0; } }
+    public static int AllowlistCount { get { lock (_gate) return _allowed.Count; } }
+    public static bool AllowlistConfigured { get { lock (_gate) return _allowed.Count > 0; } }
 
     public static void SetAllowlist(string? raw)
     {
-        lock (_allowed)
+        lock (_gate)
         {
             _allowed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (string.IsNullOrWhiteSpace(raw)) return;
@@ -42,7 +44,7 @@ public static class RokuState
     public static bool Allows(string? playerId)
     {
         bool configured;
-        lock (_allowed)
+        lock (_gate)
         {
             configured = _allowed.Count > 0;
             // The count check and the lookup happen under one lock, so both see the same set.
@@ -103,6 +105,9 @@ public sealed class RokuDiscovery
         try { udp.JoinMulticastGroup(IPAddress.Parse(Group)); } catch (Exception) { }
         // two M-SEARCH probes over ~3.2s total
         var deadline = DateTime.UtcNow.AddSeconds(3.2);
+        // A receive still pending when a probe's window closes is kept for the next probe, so a
+        // late reply to the first probe is not lost to it.
+        Task<UdpReceiveResult>? pending = null;
         for (int probe = 0; probe < 2 && DateTime.UtcNow < deadline; probe++)
         {
             string msg = "M-SEARCH * HTTP/1.1\r\n" +
@@ -118,17 +123,18 @@ public sealed class RokuDiscovery
 
             while (DateTime.UtcNow < deadline)
             {
-                var recvTask = udp.ReceiveAsync();
+                var recvTask = pending ??= udp.ReceiveAsync();
                 var done = await Task.WhenAny(recvTask, Task.Delay(1600, ct));
                 // A 1.6 s gap without a reply ends listening for the current probe.
                 if (done != recvTask) break;
+                pending = null;
                 var res = await recvTask;
                 string text = System.Text.Encoding.ASCII.GetString(res.Buffer);
                 if (!text.Contains("200 OK", StringComparison.OrdinalIgnoreCase)) continue;
                 string loc = LocOf(text);
                 if (loc.Length == 0) continue;
                 // LOCATION http://<ip>:8060/
-                string scheme = "http://";
+                string scheme = loc.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? "https://" : "http://";
                 string hp = loc.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ? loc["http://".Length..]
                     : loc.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? loc["https://".Length..]
                     : loc;
