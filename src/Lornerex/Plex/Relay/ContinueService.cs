@@ -40,8 +40,8 @@ public sealed class ContinueService
         if (!legacyLive && canonical.Length > 0)
         {
             var onServer = await FromPacketAsync(canonical);
-            // Null covers both a failed fetch and a packet without a "continue" list. Both end as
-            // no_continue_block, and that empty answer is cached for the full 15 minutes.
+            // Null is a packet without a "continue" list: no_continue_block, cached for the full 15
+            // minutes. A failed fetch throws out of here instead, and nothing is cached.
             if (onServer != null) { _cache[ck] = (onServer, DateTime.UtcNow); return onServer; }
             // packet lacks "continue": honest empty, never a silent legacy fetch
             var none = "{\"available\":false,\"reason\":\"no_continue_block\",\"items\":[],\"total\":0}";
@@ -106,7 +106,7 @@ public sealed class ContinueService
     }
 
     // Fetch packet for the user and return its "continue" block as the wire contract
-    // (JSON string) or null if the fetch fails or the packet lacks the field.
+    // (JSON string) or null if the packet lacks the field; a failed fetch throws.
     private async Task<string?> FromPacketAsync(string canonical)
     {
         var upstream = (_cfg["Relay:Upstream"] ?? "").TrimEnd('/');
@@ -116,7 +116,7 @@ public sealed class ContinueService
             var hc = _httpFactory.CreateClient("upstream"); hc.Timeout = TimeSpan.FromSeconds(10);
             pkt = await hc.GetStringAsync(upstream + "/v1/insights?user=" + Uri.EscapeDataString(canonical));
         }
-        catch (Exception ex) { Console.WriteLine("[continue] packet fetch failed: " + ex.Message); return null; }
+        catch (Exception ex) { Console.WriteLine("[continue] packet fetch failed: " + ex.Message); throw; }
         // Parse errors are not caught here. A malformed body throws out of GetRawAsync, and
         // nothing is cached.
         using var doc = JsonDocument.Parse(pkt);
@@ -126,7 +126,7 @@ public sealed class ContinueService
         if (root.TryGetProperty("available", out var av) && av.ValueKind == JsonValueKind.False)
         {
             var why = root.TryGetProperty("reason", out var rEl) ? rEl.ToString() : "unavailable";
-            return "{\"available\":false,\"reason\":\"" + why + "\",\"items\":[],\"total\":0}";
+            return "{\"available\":false,\"reason\":" + JsonSerializer.Serialize(why) + ",\"items\":[],\"total\":0}";
         }
         if (!root.TryGetProperty("continue", out var cont) || cont.ValueKind != JsonValueKind.Array)
         {
@@ -149,8 +149,8 @@ public sealed class ContinueService
                 ["rating_key"] = it.TryGetProperty("rating_key", out var rk) ? rk.ToString() : "",
                 ["series_key"] = it.TryGetProperty("series_key", out var sk) ? sk.ToString() : "",
                 ["series_title"] = it.TryGetProperty("series_title", out var st) ? st.GetString() ?? "" : "",
-                ["season"] = it.TryGetProperty("season", out var se) ? se.GetInt32() : 0,
-                ["episode"] = it.TryGetProperty("episode", out var ep) ? ep.GetInt32() : 0,
+                ["season"] = I(it, "season"),
+                ["episode"] = I(it, "episode"),
                 ["episode_title"] = it.TryGetProperty("episode_title", out var et) ? et.GetString() ?? "" : "",
             };
             o["poster_key"] = o["series_key"]?.ToString() ?? "";
@@ -160,7 +160,7 @@ public sealed class ContinueService
                 ["evidence"] = new JsonObject
                 {
                     ["last_watched_at"] = it.TryGetProperty("last_watched_at", out var lat) ? lat.ToString() : "",
-                    ["series_plays"] = it.TryGetProperty("series_plays", out var spv) ? spv.GetInt32() : 0,
+                    ["series_plays"] = I(it, "series_plays"),
                 },
                 ["sentence"] = "Next up - " + o["series_title"] + " S" + (o["season"]?.ToString() ?? "0") + "E" + (o["episode"]?.ToString() ?? "0"),
             };
