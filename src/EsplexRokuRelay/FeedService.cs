@@ -140,7 +140,7 @@ public sealed class RelayFeedService : BackgroundService
             {
                 // Only the flag changes; the cached payload and its fetch time stay.
                 SetBridge(false);  // an HTTP fault IS a bridge-reachability reading
-                _log.LogWarning("bridge /v1/feed -> HTTP {(int)resp.StatusCode} (serving last-good)", (int)resp.StatusCode);
+                _log.LogWarning("bridge /v1/feed -> HTTP {code} (serving last-good)", (int)resp.StatusCode);
                 return;
             }
             var raw      = await resp.Content.ReadAsStringAsync(ct);
@@ -215,10 +215,10 @@ public sealed class RelayFeedService : BackgroundService
             }
             var raw      = await resp.Content.ReadAsStringAsync();
             var j        = RewritePosterUris(raw);
-            var fetchedU = DateTime.UtcNow;
-            _byUserMood[key] = (j, fetchedU);
+            var fetched = DateTime.UtcNow;
+            _byUserMood[key] = (j, fetched);
             _log.LogInformation("feed[{id}|{m}] refreshed ({bytes} bytes)", id, m, j.Length);
-            return (j, fetchedU, false);
+            return (j, fetched, false);
         }
         catch (Exception e)
         {
@@ -262,10 +262,10 @@ public sealed class RelayFeedService : BackgroundService
             }
             var raw      = await resp.Content.ReadAsStringAsync();
             var j        = RewritePosterUris(raw);
-            var fetchedU = DateTime.UtcNow;
-            _byUser[id] = (j, fetchedU);
+            var fetched = DateTime.UtcNow;
+            _byUser[id] = (j, fetched);
             _log.LogInformation("feed[{id}] refreshed ({bytes} bytes)", id, j.Length);
-            return (j, fetchedU, false);
+            return (j, fetched, false);
         }
         catch (Exception e)
         {
@@ -396,8 +396,8 @@ public sealed class HomeCache
         if (Interlocked.CompareExchange(ref _inflight, 0, 0) > 0) return;
         // at most one run per 120 s window
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var lastNow = Interlocked.Read(ref _lastPrewarmAt);
-        if (now - lastNow < 120) return;
+        var last = Interlocked.Read(ref _lastPrewarmAt);
+        if (now - last < 120) return;
         // The window is stamped when a run starts, so a run that yields, fails or warms nothing
         // still blocks the next one for 120 s.
         Interlocked.Exchange(ref _lastPrewarmAt, now);
@@ -421,15 +421,15 @@ public sealed class HomeCache
             {
                 // Example: tiles [a, user:1, user:2, b, user:3, user:4] become [a, user:1, user:2,
                 // b, user:3]; other tiles are never dropped.
-                var okm = new List<string>();
+                var kept = new List<string>();
                 int users = 0;
                 foreach (var mid in moods)
                 {
                     if (mid.StartsWith("user:", StringComparison.OrdinalIgnoreCase))
                     { if (users >= 3) continue; users++; }
-                    okm.Add(mid);
+                    kept.Add(mid);
                 }
-                moods = okm.ToArray();
+                moods = kept.ToArray();
             }
             if (moods.Length == 0) continue;
             foreach (var mood in moods)
@@ -454,40 +454,40 @@ public sealed class HomeCache
                     if (!r.IsSuccessStatusCode) { failed++; failures.Add(((int)r.StatusCode)+":"+mood); continue; }
                     var body = await r.Content.ReadAsStringAsync(ct);
                     // Only count a mood the home reports as available.
-                    using var doc = System.Text.Json.JsonDocument.Parse(body);
+                    using var doc = JsonDocument.Parse(body);
                     // A body without a mood object counts as neither warmed nor failed.
                     if (!doc.RootElement.TryGetProperty("mood", out var moodEl)
-                        || moodEl.ValueKind != System.Text.Json.JsonValueKind.Object)
+                        || moodEl.ValueKind != JsonValueKind.Object)
                         continue;
                     bool avail = moodEl.TryGetProperty("available", out var av)
-                                 && av.ValueKind == System.Text.Json.JsonValueKind.True;
+                                 && av.ValueKind == JsonValueKind.True;
                     if (!avail) continue;
                     warmed++;
                     // Warm the row's posters from the body already fetched; a poster
                     // already in the on-disk art cache counts as warmed.
-                    if (moodEl.TryGetProperty("items", out var all) && all.ValueKind == System.Text.Json.JsonValueKind.Array)
+                    if (moodEl.TryGetProperty("items", out var all) && all.ValueKind == JsonValueKind.Array)
                     {
                         foreach (var it in all.EnumerateArray())
                         {
                             // The 20-poster cap spans the whole run, not one mood, and posters
                             // already on disk use up the cap too.
                             if (posters >= 20) break;
-                            if (it.TryGetProperty("poster_key", out var pk) && pk.ValueKind == System.Text.Json.JsonValueKind.String)
+                            if (it.TryGetProperty("poster_key", out var pk) && pk.ValueKind == JsonValueKind.String)
                             {
                                 var key = pk.GetString();
                                 if (!string.IsNullOrEmpty(key))
                                 {
-                                    if (System.IO.File.Exists(Path.Combine(artDir, key + ".jpg"))) posters++;
+                                    if (File.Exists(Path.Combine(artDir, key + ".jpg"))) posters++;
                                     else
                                     {
                                         // cache-warm poster; failure here MUST NOT fail the mood warm.
                                         try
                                         {
                                             using var ac = http.CreateClient();
-                                            ac.Timeout = System.TimeSpan.FromSeconds(15);
+                                            ac.Timeout = TimeSpan.FromSeconds(15);
                                             // No token is passed, so a cancelled run still waits
                                             // out this fetch, up to 15 s.
-                                            using var ar = await ac.GetAsync(publicBase + "/v1/art/" + Uri.EscapeDataString(key!));
+                                            using var ar = await ac.GetAsync(publicBase + "/v1/art/" + Uri.EscapeDataString(key));
                                             if (ar.IsSuccessStatusCode) posters++;
                                         }
                                         catch { }
@@ -514,8 +514,8 @@ public sealed class HomeCache
         try
         {
             // A failed append is ignored; the console line is already out.
-            System.IO.File.AppendAllText(
-                System.IO.Path.Combine(RelayState(), "prewarm.log"),
+            File.AppendAllText(
+                Path.Combine(StateDir(), "prewarm.log"),
                 DateTime.UtcNow.ToString("o") + " " + line + "\n");
         }
         catch { }
@@ -529,41 +529,41 @@ public sealed class HomeCache
         try
         {
             var cli = http.CreateClient();
-            cli.Timeout = System.TimeSpan.FromSeconds(15);
+            cli.Timeout = TimeSpan.FromSeconds(15);
             // An empty identity sends no user parameter.
             var url = publicBase + "/v1/tailor?device=roku-livingroom&kind=both&mode=test"
                       + (user.Length > 0 ? "&user=" + Uri.EscapeDataString(user) : "");
             using var r = await cli.GetAsync(url, ct);
-            if (!r.IsSuccessStatusCode) return System.Array.Empty<string>();
+            if (!r.IsSuccessStatusCode) return Array.Empty<string>();
             var body = await r.Content.ReadAsStringAsync(ct);
-            using var doc = System.Text.Json.JsonDocument.Parse(body);
+            using var doc = JsonDocument.Parse(body);
             if (!doc.RootElement.TryGetProperty("tiles", out var tiles)
-                || tiles.ValueKind != System.Text.Json.JsonValueKind.Array)
-                return System.Array.Empty<string>();
+                || tiles.ValueKind != JsonValueKind.Array)
+                return Array.Empty<string>();
             var ids = new List<string>();
             foreach (var t in tiles.EnumerateArray())
             {
-                if (t.ValueKind != System.Text.Json.JsonValueKind.Object) continue;
+                if (t.ValueKind != JsonValueKind.Object) continue;
                 if (!t.TryGetProperty("id", out var id)
-                    || id.ValueKind != System.Text.Json.JsonValueKind.String) continue;
+                    || id.ValueKind != JsonValueKind.String) continue;
                 var s = (id.GetString() ?? "").Trim();
                 if (s.Length == 0) continue;
                 // Ready tiles only: warming an empty tile is wasted work.
                 bool avail = t.TryGetProperty("available", out var av)
-                             && av.ValueKind == System.Text.Json.JsonValueKind.True;
+                             && av.ValueKind == JsonValueKind.True;
                 // The first occurrence wins, so the response's tile order is kept.
                 if (avail && !ids.Contains(s)) ids.Add(s);
             }
             return ids.ToArray();
         }
-        catch { return System.Array.Empty<string>(); }
+        catch { return Array.Empty<string>(); }
     }
 
-    private static string RelayState()
+    private static string StateDir()
     {
-        var d = System.Environment.GetEnvironmentVariable("RELAY_STATE_DIR") ?? "/opt/esplex-roku-relay/state";
+        var d = Environment.GetEnvironmentVariable("RELAY_STATE_DIR") ?? "/opt/esplex-roku-relay/state";
         // Runs on every call; a failure here only shows up as the ignored append failure.
-        try { System.IO.Directory.CreateDirectory(d); } catch { }
+        try { Directory.CreateDirectory(d); } catch { }
         return d;
     }
 
