@@ -38,7 +38,7 @@ app.MapGet("/health", (RelayFeedService feed, RelayAuth auth, SsdpState ssdp) =>
         {
             enrolled = auth.Enrolled, last_enroll_ok = auth.LastEnrollOk, household_id = auth.HouseholdId,
             declared_household_id = auth.DeclaredHouseholdId, household_mismatch = auth.HouseholdMismatch,
-            reenrolled = auth.LogReenrolled, scope_devices = auth.ScopeDevices, scope_users = auth.ScopeUsers,
+            reenrolled = auth.Reenrolled, scope_devices = auth.ScopeDevices, scope_users = auth.ScopeUsers,
             scope_source = auth.ScopeSource,
         },
         scope_refusals = RelayScopeStats.Refusals,

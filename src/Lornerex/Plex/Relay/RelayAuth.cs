@@ -51,9 +51,9 @@ public sealed class RelayAuth
     public string DeviceId => _deviceId;
 
     // Set true once a re-enrolment after a 401 has succeeded.
-    public bool LogReenrolled => _logReenrolled;
+    public bool Reenrolled => _reenrolled;
 
-    private bool _logReenrolled;
+    private bool _reenrolled;
 
     // Last `whoami` echo timestamp, for the once-per-60s household refresh.
 
@@ -85,10 +85,10 @@ public sealed class RelayAuth
         ScopeSource = devs.Count > 0 ? "config" : "feed-device";
         if (devs.Count == 0)
         {
-            string feedDv = (cfg["Feed:DeviceId"] ?? "").Trim();
+            string feedDevice = (cfg["Feed:DeviceId"] ?? "").Trim();
             // ScopeDevices always ends up with at least one entry, so the enrol body's devices
             // array is never empty.
-            devs.Add(feedDv.Length > 0 ? feedDv : "roku-livingroom"); // align with Feed:DeviceId
+            devs.Add(feedDevice.Length > 0 ? feedDevice : "roku-livingroom"); // align with Feed:DeviceId
         }
         ScopeDevices = devs;
         ScopeUsers = SplitList(cfg["Relay:ScopeUsers"]);
@@ -252,8 +252,7 @@ public sealed class RelayAuth
             }
             if (resp.StatusCode == HttpStatusCode.Forbidden)
             {
-                string rawB = await resp.Content.ReadAsStringAsync(ct);
-                string reply = rawB;
+                string reply = await resp.Content.ReadAsStringAsync(ct);
                 // This is a substring match on the raw body, not a parsed field; any 403 body
                 // containing the text is treated as terminal.
                 if (reply.IndexOf("household_mismatch", StringComparison.Ordinal) >= 0)
@@ -325,7 +324,7 @@ public sealed class RelayAuth
             _log.LogError("auth: re-enroll FAILED for device={dev} — refusing to serve stale state; " +
                 "fix the bootstrap secret and restart", _deviceId);
         else
-            _logReenrolled = true;
+            _reenrolled = true;
         return ok;
     }
 
