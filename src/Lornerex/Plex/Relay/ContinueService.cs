@@ -25,13 +25,13 @@ public sealed class ContinueService
 
     public async Task<string> GetRawAsync(string identity)
     {
-        var ck = (identity ?? "").Trim();
-        if (ck.Length == 0) ck = "dflt";
+        var cacheKey = (identity ?? "").Trim();
+        if (cacheKey.Length == 0) cacheKey = "dflt";
         // The cache is keyed by the trimmed identity as requested, not the canonical name, and
         // entries are served for 15 minutes. Every blank identity shares the "dflt" entry.
-        if (_cache.TryGetValue(ck, out var c) && DateTime.UtcNow - c.At < TimeSpan.FromMinutes(15)) return c.Json;
+        if (_cache.TryGetValue(cacheKey, out var c) && DateTime.UtcNow - c.At < TimeSpan.FromMinutes(15)) return c.Json;
 
-        var canonical = await ResolveCanonicalAsync(identity, ck);
+        var canonical = await ResolveCanonicalAsync(identity, cacheKey);
 
         // Read from the packet "continue" field. No in-relay Tautulli/Plex fetch.
         var legacyLive = bool.TryParse(_cfg["Continue:LegacyLive"], out var leg) && leg;
@@ -42,36 +42,36 @@ public sealed class ContinueService
             var onServer = await FromPacketAsync(canonical);
             // Null is a packet without a "continue" list: no_continue_block, cached for the full 15
             // minutes. A failed fetch throws out of here instead, and nothing is cached.
-            if (onServer != null) { _cache[ck] = (onServer, DateTime.UtcNow); return onServer; }
+            if (onServer != null) { _cache[cacheKey] = (onServer, DateTime.UtcNow); return onServer; }
             // packet lacks "continue": honest empty, never a silent legacy fetch
             var none = "{\"available\":false,\"reason\":\"no_continue_block\",\"items\":[],\"total\":0}";
-            _cache[ck] = (none, DateTime.UtcNow);
+            _cache[cacheKey] = (none, DateTime.UtcNow);
             return none;
         }
 
         // LEGACY: in-relay Tautulli + Plex computation; opt-in only.
-        var tu = _cfg["Tautulli:ApiKey"] ?? "";
-        var plTok = _cfg["Plex:Token"] ?? "";
-        var tb = (_cfg["Tautulli:BaseUrl"] ?? "http://203.0.113.10:8181").TrimEnd('/');
-        var pb = (_cfg["Plex:BaseUrl"] ?? "http://203.0.113.10:32400").TrimEnd('/');
+        var tautulliKey = _cfg["Tautulli:ApiKey"] ?? "";
+        var plexToken = _cfg["Plex:Token"] ?? "";
+        var tautulliBase = (_cfg["Tautulli:BaseUrl"] ?? "http://203.0.113.10:8181").TrimEnd('/');
+        var plexBase = (_cfg["Plex:BaseUrl"] ?? "http://203.0.113.10:32400").TrimEnd('/');
         string result;
-        if (tu.Length == 0 || plTok.Length == 0 || canonical.Length == 0)
+        if (tautulliKey.Length == 0 || plexToken.Length == 0 || canonical.Length == 0)
             result = "{\"available\":false,\"reason\":\"missing_credentials\"}";
         else
-            result = await BuildAsync(canonical, tb, tu, pb, plTok);
-        _cache[ck] = (result, DateTime.UtcNow);
+            result = await BuildAsync(canonical, tautulliBase, tautulliKey, plexBase, plexToken);
+        _cache[cacheKey] = (result, DateTime.UtcNow);
         return result;
     }
 
     // identity (any production surface's lookup value) -> canonical plex_user,
     // case-insensitive family match against the packet's insights identities.
-    private async Task<string> ResolveCanonicalAsync(string? identity, string ck)
+    private async Task<string> ResolveCanonicalAsync(string? identity, string cacheKey)
     {
         var trimmed = (identity ?? "").Trim();
         if (trimmed.Length == 0) return "";
         // An identity that is literally "dflt" shares the blank-identity cache key, so it also
         // resolves to empty rather than to a user.
-        if (ck == "dflt") return "";
+        if (cacheKey == "dflt") return "";
         var upstream = (_cfg["Relay:Upstream"] ?? "").TrimEnd('/');
         // The map is refreshed when it is empty or older than 30 minutes. A failed refresh leaves
         // _canonAt unchanged, so the next call tries again.
@@ -100,8 +100,8 @@ public sealed class ContinueService
         }
         // The exact match hits only when the identity is already lowercase. An unknown identity is
         // passed through unchanged as its own canonical name.
-        if (_canon.TryGetValue(trimmed, out var ex)) return ex;
-        if (_canon.TryGetValue(trimmed.ToLowerInvariant(), out var ex2)) return ex2;
+        if (_canon.TryGetValue(trimmed, out var exact)) return exact;
+        if (_canon.TryGetValue(trimmed.ToLowerInvariant(), out var lower)) return lower;
         return trimmed;
     }
 
@@ -154,7 +154,7 @@ public sealed class ContinueService
                 ["episode_title"] = it.TryGetProperty("episode_title", out var et) ? et.GetString() ?? "" : "",
             };
             o["poster_key"] = o["series_key"]?.ToString() ?? "";
-            var liveReason = new JsonObject
+            o["reason"] = new JsonObject
             {
                 ["code"] = "next_episode",
                 ["evidence"] = new JsonObject
@@ -164,7 +164,6 @@ public sealed class ContinueService
                 },
                 ["sentence"] = "Next up - " + o["series_title"] + " S" + (o["season"]?.ToString() ?? "0") + "E" + (o["episode"]?.ToString() ?? "0"),
             };
-            o["reason"] = liveReason;
             outArr.Add(o);
         }
         var wire = new JsonObject
@@ -179,41 +178,41 @@ public sealed class ContinueService
     }
 
     // ---- LEGACY IN-RELAY COMPUTATION (opt-in via Continue:LegacyLive) ----
-    private async Task<string> BuildAsync(string identity, string tb, string tuKey, string pb, string plTok)
+    private async Task<string> BuildAsync(string identity, string tautulliBase, string tautulliKey, string plexBase, string plexToken)
     {
         // History comes newest first, up to 200 rows, so the first row seen for a series is its
         // latest watch.
-        var hist = await FetchHistory(identity, tb, tuKey);
+        var hist = await FetchHistory(identity, tautulliBase, tautulliKey);
         var seenSeries = new HashSet<long>();
-        var finished = new List<(long series, string title, int lastSeason, int lastEp, long rk, long watchedAt, long plays)>();
+        var latest = new List<(long series, string title, int lastSeason, int lastEp, long rk, long watchedAt, long plays)>();
         foreach (var h in hist)
-            if (!seenSeries.Contains(h.series)) { seenSeries.Add(h.series); finished.Add(h); }
+            if (!seenSeries.Contains(h.series)) { seenSeries.Add(h.series); latest.Add(h); }
         // At most 30 series are kept, because each one costs a sequential library request below.
-        finished = finished.Take(30).ToList();
+        latest = latest.Take(30).ToList();
         var outItems = new JsonArray();
-        var failed = new List<string>();
-        foreach (var f in finished)
+        var skipped = new List<string>();
+        foreach (var f in latest)
         {
             if (f.series <= 0) continue;
             // An HTTP error from the library throws and aborts the whole build. A null means no
             // later episode exists, so the series is recorded as skipped.
-            var nxt = await NextEpisode(pb, plTok, f.series, f.lastSeason, f.lastEp);
-            if (nxt == null) { failed.Add("finished:" + f.title); continue; }
+            var next = await NextEpisode(plexBase, plexToken, f.series, f.lastSeason, f.lastEp);
+            if (next == null) { skipped.Add("finished:" + f.title); continue; }
             var item = new JsonObject
             {
-                ["rating_key"] = nxt.Value.key.ToString(),
+                ["rating_key"] = next.Value.key.ToString(),
                 ["series_key"] = f.series.ToString(),
                 ["series_title"] = f.title,
-                ["season"] = nxt.Value.season,
-                ["episode"] = nxt.Value.ep,
-                ["episode_title"] = nxt.Value.title,
+                ["season"] = next.Value.season,
+                ["episode"] = next.Value.ep,
+                ["episode_title"] = next.Value.title,
                 ["poster_key"] = f.series.ToString(),
                 ["reason"] = new JsonObject
                 {
                     ["code"] = "next_episode",
                     ["evidence"] = new JsonObject { ["last_watched_season"] = f.lastSeason, ["last_watched_episode"] = f.lastEp,
                         ["last_watched_at"] = DateTimeOffset.FromUnixTimeSeconds(f.watchedAt).UtcDateTime.ToString("o"), ["series_plays"] = f.plays },
-                    ["sentence"] = "Next up - " + f.title + " S" + nxt.Value.season + "E" + nxt.Value.ep,
+                    ["sentence"] = "Next up - " + f.title + " S" + next.Value.season + "E" + next.Value.ep,
                 },
             };
             outItems.Add(item);
@@ -224,19 +223,19 @@ public sealed class ContinueService
         };
         // When nothing qualified, the first skipped series becomes the reason. "no_series" is used
         // only when history had no usable series.
-        if (outItems.Count == 0) resp["reason"] = failed.Count > 0 ? failed[0] : "no_series";
+        if (outItems.Count == 0) resp["reason"] = skipped.Count > 0 ? skipped[0] : "no_series";
         resp["generated"] = DateTime.UtcNow.ToString("o");
         resp["items"] = outItems;
-        if (failed.Count > 0) { var sk = new JsonArray(); foreach (var f in failed) sk.Add(f); resp["skipped"] = sk; }
+        if (skipped.Count > 0) { var sk = new JsonArray(); foreach (var f in skipped) sk.Add(f); resp["skipped"] = sk; }
         resp["total"] = outItems.Count;
         return resp.ToJsonString();
     }
 
-    private async Task<List<(long series, string title, int lastSeason, int lastEp, long rk, long watchedAt, long plays)>> FetchHistory(string identity, string tb, string tuKey)
+    private async Task<List<(long series, string title, int lastSeason, int lastEp, long rk, long watchedAt, long plays)>> FetchHistory(string identity, string tautulliBase, string tautulliKey)
     {
         var outList = new List<(long, string, int, int, long, long, long)>();
         var hc = _httpFactory.CreateClient(); hc.Timeout = TimeSpan.FromSeconds(10);
-        var url = $"{tb}/api/v2?apikey={Uri.EscapeDataString(tuKey)}&cmd=get_history&user={Uri.EscapeDataString(identity)}&media_type=episode&length=200&order_column=date&order_dir=desc";
+        var url = $"{tautulliBase}/api/v2?apikey={Uri.EscapeDataString(tautulliKey)}&cmd=get_history&user={Uri.EscapeDataString(identity)}&media_type=episode&length=200&order_column=date&order_dir=desc";
         using var r = await hc.GetAsync(url);
         if (!r.IsSuccessStatusCode) throw new Exception("tautulli_http_" + (int)r.StatusCode);
         using var j = JsonDocument.Parse(await r.Content.ReadAsStringAsync());
@@ -246,7 +245,7 @@ public sealed class ContinueService
         foreach (var el in rows.EnumerateArray())
         {
             if (el.ValueKind == JsonValueKind.Null) continue;
-            var series = L(el, "grandparent_rating_key"); var rk = L(el, "rating_key"); var startedV = L(el, "started");
+            var series = L(el, "grandparent_rating_key"); var rk = L(el, "rating_key"); var started = L(el, "started");
             if (series <= 0 || rk <= 0) continue;
             var season = I(el, "parent_media_index"); var ep = I(el, "media_index");
             // group_count is taken as the play count and clamped to at least 1. A missing or
@@ -254,35 +253,35 @@ public sealed class ContinueService
             long groupCount = el.TryGetProperty("group_count", out var gcEl) && gcEl.ValueKind == JsonValueKind.Number ? Math.Max(1L, gcEl.GetInt64()) : 1L;
             if (groupCount <= 0) groupCount = 1;
             // A missing or negative start time becomes 0, which formats as the Unix epoch.
-            outList.Add((series, S(el, "grandparent_title"), season, ep, rk, Math.Max(0L, startedV), groupCount));
+            outList.Add((series, S(el, "grandparent_title"), season, ep, rk, Math.Max(0L, started), groupCount));
         }
         return outList;
     }
 
-    private async Task<(long key, int season, int ep, string title)?> NextEpisode(string pb, string plTok, long seriesKey, int lastSeason, int lastEp)
+    private async Task<(long key, int season, int ep, string title)?> NextEpisode(string plexBase, string plexToken, long seriesKey, int lastSeason, int lastEp)
     {
         var hc = _httpFactory.CreateClient(); hc.Timeout = TimeSpan.FromSeconds(10);
-        using var req = new HttpRequestMessage(HttpMethod.Get, pb + "/library/metadata/" + seriesKey + "/allLeaves");
+        using var req = new HttpRequestMessage(HttpMethod.Get, plexBase + "/library/metadata/" + seriesKey + "/allLeaves");
         req.Headers.TryAddWithoutValidation("Accept", "application/json");
-        req.Headers.TryAddWithoutValidation("X-Plex-Token", plTok);
+        req.Headers.TryAddWithoutValidation("X-Plex-Token", plexToken);
         using var r = await hc.SendAsync(req);
         if (!r.IsSuccessStatusCode) throw new Exception("plex_http_" + (int)r.StatusCode);
         using var j = JsonDocument.Parse(await r.Content.ReadAsStringAsync());
         if (!j.RootElement.TryGetProperty("MediaContainer", out var mc) || !mc.TryGetProperty("Metadata", out var md) || md.ValueKind != JsonValueKind.Array) return null;
-        (int s, int n, long rk, string title)? ni = null;
+        (int s, int n, long rk, string title)? next = null;
         foreach (var it in md.EnumerateArray())
         {
-            var isx = I(it, "parentIndex"); var ix = I(it, "index");
+            var season = I(it, "parentIndex"); var episode = I(it, "index");
             // The loop picks the smallest (season, episode) pair strictly after the last one
             // watched. For example, after S2E5 with S2E6 and S3E1 present, S2E6 wins. Season 0 is
             // skipped once lastSeason is 1 or more.
-            if (isx < lastSeason) continue;
-            if (isx == lastSeason && ix <= lastEp) continue;
-            if (ni == null || isx < ni.Value.s || (isx == ni.Value.s && ix < ni.Value.n))
-                ni = (isx, ix, V(it, "ratingKey"), S(it, "title"));
+            if (season < lastSeason) continue;
+            if (season == lastSeason && episode <= lastEp) continue;
+            if (next == null || season < next.Value.s || (season == next.Value.s && episode < next.Value.n))
+                next = (season, episode, V(it, "ratingKey"), S(it, "title"));
         }
-        if (ni == null) return null;
-        return (ni.Value.rk, ni.Value.s, ni.Value.n, ni.Value.title);
+        if (next == null) return null;
+        return (next.Value.rk, next.Value.s, next.Value.n, next.Value.title);
     }
 
     /// <summary>
