@@ -1,6 +1,6 @@
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Text;
 
 namespace Lornerex.Plex.Relay.Roku;
 
@@ -48,9 +48,9 @@ public static class RokuState
         {
             configured = _allowed.Count > 0;
             // The count check and the lookup happen under one lock, so both see the same set.
-            if (configured && !string.IsNullOrEmpty(playerId) && _allowed.Contains(playerId!))
+            if (configured && !string.IsNullOrEmpty(playerId) && _allowed.Contains(playerId))
             {
-                LastKeptPlayer = playerId!;
+                LastKeptPlayer = playerId;
                 return true;
             }
         }
@@ -112,8 +112,8 @@ public sealed class RokuDiscovery
         {
             string msg = "M-SEARCH * HTTP/1.1\r\n" +
                          $"HOST: {Group}:{MSearchPort}\r\n" +
-                         "MAN: \"ssdp:discover\"\r\nST: roku:ecp\r\nMX: 2\r\n\r\n";
-            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(msg);
+                         $"MAN: \"ssdp:discover\"\r\nST: {St}\r\nMX: 2\r\n\r\n";
+            byte[] bytes = Encoding.ASCII.GetBytes(msg);
             try
             {
                 await udp.SendAsync(bytes, bytes.Length,
@@ -129,7 +129,7 @@ public sealed class RokuDiscovery
                 if (done != recvTask) break;
                 pending = null;
                 var res = await recvTask;
-                string text = System.Text.Encoding.ASCII.GetString(res.Buffer);
+                string text = Encoding.ASCII.GetString(res.Buffer);
                 if (!text.Contains("200 OK", StringComparison.OrdinalIgnoreCase)) continue;
                 string loc = LocOf(text);
                 if (loc.Length == 0) continue;
