@@ -1,6 +1,8 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Text.Json;
 
 namespace Lornerex.Plex.Relay;
 
@@ -19,7 +21,7 @@ public sealed class RelayAuthHandler : DelegatingHandler
     /// This is static, so the once-per path|param log dedupe spans all handler instances for the
     /// life of the process, and entries are never removed.
     /// </summary>
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, byte> _logged
+    private static readonly ConcurrentDictionary<string, byte> _logged
         = new(StringComparer.Ordinal);
 
     public RelayAuthHandler(RelayAuth auth, ILogger<RelayAuthHandler> log) { _auth = auth; _log = log; }
@@ -98,9 +100,9 @@ public sealed class RelayAuthHandler : DelegatingHandler
         string param = "unscoped";
         try
         {
-            using System.Text.Json.JsonDocument j = System.Text.Json.JsonDocument.Parse(body);
-            if (j.RootElement.TryGetProperty("param", out System.Text.Json.JsonElement pe)
-                && pe.ValueKind == System.Text.Json.JsonValueKind.String)
+            using JsonDocument j = JsonDocument.Parse(body);
+            if (j.RootElement.TryGetProperty("param", out JsonElement pe)
+                && pe.ValueKind == JsonValueKind.String)
                 param = pe.GetString() ?? param;
         }
         catch { }
